@@ -58,8 +58,8 @@ public partial class MainWindow : Window
         PowerEnabled.IsChecked = state.PowerEnabled; ServerBox.Text = state.Server; CacheBox.Text = state.CacheGb.ToString(); StartLogin.IsChecked = Native.AutoStart();
         LogBox.Text = string.Join(Environment.NewLine, state.Logs);
     }
-    static string Combo(System.Windows.Controls.ComboBox b) => (b.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Content?.ToString() ?? "";
-    static void SetCombo(System.Windows.Controls.ComboBox b, string text) { foreach (System.Windows.Controls.ComboBoxItem item in b.Items) if ((string)item.Content == text) b.SelectedItem = item; }
+    internal static string Combo(System.Windows.Controls.ComboBox b) => (b.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Content?.ToString() ?? "";
+    internal static void SetCombo(System.Windows.Controls.ComboBox b, string text) { foreach (System.Windows.Controls.ComboBoxItem item in b.Items) if ((string)item.Content == text) b.SelectedItem = item; }
     void Navigate(object sender, RoutedEventArgs e)
     {
         string tag = (string)((FrameworkElement)sender).Tag;
@@ -280,5 +280,19 @@ public partial class MainWindow : Window
         }
         catch (Exception ex) { File.WriteAllText(Path.Combine(output, "smoke-result.txt"), "FAIL: " + ex); }
         finally { exiting = true; Close(); System.Windows.Application.Current.Shutdown(); }
+    }
+}
+
+public class App : Application
+{
+    [STAThread]
+    public static int Main(string[] args)
+    {
+        var app = new App { ShutdownMode = ShutdownMode.OnExplicitShutdown }; bool smoke = args.Contains("--smoke-test");
+        MainWindow window;
+        try { window = new MainWindow(smoke || args.Contains("--simulation")); }
+        catch (Exception ex) { MessageBox.Show(ex.Message, "拾景壁纸", MessageBoxButton.OK, MessageBoxImage.Error); return 1; }
+        app.Startup += async (_, _) => { if (smoke || !args.Contains("--tray")) window.Show(); await window.InitializeContentAsync(smoke); };
+        return app.Run();
     }
 }

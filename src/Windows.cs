@@ -37,7 +37,7 @@ public partial class ReminderWindow : Window
     }
     void CancelClick(object sender, RoutedEventArgs e) { if (!preview) Cancelled?.Invoke(); Close(); }
     void DeferClick(object sender, RoutedEventArgs e) { if (preview) Close(); else Deferred?.Invoke(); }
-    public void Finish() => Close();
+    public void Finish() { if (IsVisible) Close(); }
 }
 
 public partial class ContentService

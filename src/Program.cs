@@ -194,7 +194,7 @@ public partial class MainWindow : Window
     void CloseReminder() { if (reminder is null) return; var temp = reminder; reminder = null; temp.Finish(); }
     async void Tick(object? sender, EventArgs e)
     {
-        var wall = DateTimeOffset.Now; long tick = Environment.TickCount64;
+        TimeZoneInfo.ClearCachedData(); var wall = DateTimeOffset.Now; long tick = Environment.TickCount64;
         bool jumped = tick - lastTick > 10_000 || Math.Abs((wall - lastWall).TotalMilliseconds - (tick - lastTick)) > 5_000 || lastZone != TimeZoneInfo.Local.Id;
         lastTick = tick; lastWall = wall; lastZone = TimeZoneInfo.Local.Id;
         if (persistenceFault) return;

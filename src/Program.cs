@@ -200,7 +200,7 @@ public partial class MainWindow : Window
         if (persistenceFault) return;
         string display = wall.LocalDateTime.ToString("yyyy-MM-dd HH:mm");
         if (display != displayMinute) { displayMinute = display; RenderPlans(); }
-        bool idle = Native.Interactive(); bool stateChanged = engine.Tick(wall, TimeZoneInfo.Local, idle, jumped);
+        bool interactive = Native.Interactive(); bool stateChanged = engine.Tick(wall, TimeZoneInfo.Local, interactive, jumped);
         if (stateChanged && !Save()) return;
         if (state.Pending != null)
         {
@@ -222,7 +222,7 @@ public partial class MainWindow : Window
         }
         else CloseReminder();
         if (jumped) { ResetRotation(); RenderPlans(); return; }
-        if (!state.RotationEnabled || rotating || !idle || (state.PauseFullscreen && Native.Fullscreen())) return;
+        if (!state.RotationEnabled || rotating || !interactive || (state.PauseFullscreen && Native.Fullscreen())) return;
         bool triggered = false;
         if (state.RotationMode == "按间隔") triggered = tick >= nextRotation;
         else
